@@ -29,7 +29,8 @@ namespace GALNOTIA.AutoUpdate
 	public partial class MainWindow
 	{
 		private readonly Logger _logger;
-		private const string Protocol = "http", ServerIP = "203.0.113.10", Path = @"PRODUCTION_ENVIRONMENT/CS_DOTNET_ASP_Applications/ASP_S-Trader_Update";
+		private const string Protocol = "http", Path = @"PRODUCTION_ENVIRONMENT/CS_DOTNET_ASP_Applications/ASP_S-Trader_Update";
+		private static string ServerIP => Properties.Settings.Default.ServerIP;
 		public BindingList<LogItem> Logs = new BindingList<LogItem>();
 
 		public MainWindow(Logger logger)
@@ -294,7 +295,20 @@ namespace GALNOTIA.AutoUpdate
 
 namespace IWshRuntimeLibrary
 {
-	[ComImport, Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B"), TypeIdentifier, DefaultMember("FullName")]
+	[ComImport, Guid("F935DC21-1CF0-11D0-ADB9-00C04FD58A0B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), CoClass(typeof(WshShellClass))]
+	public interface WshShell
+	{
+		[DispId(0x3ea), MethodImpl(MethodImplOptions.InternalCall)]
+		[return: MarshalAs(UnmanagedType.IDispatch)]
+		object CreateShortcut([In, MarshalAs(UnmanagedType.BStr)] string PathLink);
+	}
+
+	[ComImport, Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")]
+	public class WshShellClass
+	{
+	}
+
+	[ComImport, Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B"), TypeIdentifier, DefaultMember("FullName"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	public interface IWshShortcut
 	{
 		[DispId(0x00)]

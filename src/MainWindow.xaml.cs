@@ -61,14 +61,25 @@ namespace GALNOTIA.AutoUpdate
 			}
 			Task.Run(async () =>
 			{
-				var result = await CheckVersion();
-				if (result)
+				try
 				{
-					result = await CheckRedistributableVersion();
+					var result = await CheckVersion();
+					if (result)
+					{
+						result = await CheckRedistributableVersion();
+					}
+					if (result)
+					{
+						DownloadUpdatePack();
+					}
 				}
-				if (result)
+				catch (Exception ex)
 				{
-					DownloadUpdatePack();
+					_logger.Error(ex, "Update failed");
+					Application.Current.Dispatcher.Invoke(() =>
+					{
+						Logs.Add(new LogItem(@"Update failed: " + ex.Message));
+					});
 				}
 			});
 		}
@@ -95,7 +106,7 @@ namespace GALNOTIA.AutoUpdate
 			using (var client = new WebClient())
 			{
 				var text = await client.DownloadStringTaskAsync(new Uri($@"{Protocol}://{ServerIP}/{Path}"));
-				version = Regex.Split(text, "<.+?>").FirstOrDefault(x => x.EndsWith(".zip")).Replace(".zip", "");
+				version = Regex.Split(text, "<.+?>").FirstOrDefault(x => x.EndsWith(".zip"))?.Replace(".zip", "") ?? throw new InvalidDataException(@"No update package on the server!");
 
 				currentVersion = "0.0.0.0";
 				FileVersionInfo versionInfo = null;
@@ -160,6 +171,15 @@ namespace GALNOTIA.AutoUpdate
 		}
 		private async void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
+			if (e.Cancelled || e.Error != null)
+			{
+				_logger.Error(e.Error, "Downloading failed");
+				Application.Current.Dispatcher.Invoke(() =>
+				{
+					Logs.Add(new LogItem(@"Downloading failed: " + e.Error?.Message));
+				});
+				return;
+			}
 			Application.Current.Dispatcher.Invoke(() =>
 			{
 				Logs.Add(new LogItem(@"Downloading complete!"));
@@ -218,10 +238,7 @@ namespace GALNOTIA.AutoUpdate
 					}
 				};
 				registrationProcess.Start();
-				Application.Current.Dispatcher.Invoke(() =>
-				{
-					registrationProcess.WaitForExit();
-				});
+				registrationProcess.WaitForExit();
 			}
 
 			Directory.Delete(tempDir, true);

@@ -29,7 +29,7 @@ namespace GALNOTIA.AutoUpdate
 	public partial class MainWindow
 	{
 		private readonly Logger _logger;
-		private const string Protocol = "http", Path = @"PRODUCTION_ENVIRONMENT/CS_DOTNET_ASP_Applications/ASP_S-Trader_Update";
+		private const string Protocol = "http", UpdatePath = @"PRODUCTION_ENVIRONMENT/CS_DOTNET_ASP_Applications/ASP_S-Trader_Update";
 		private static string ServerIP => Properties.Settings.Default.ServerIP;
 		public BindingList<LogItem> Logs = new BindingList<LogItem>();
 
@@ -105,7 +105,7 @@ namespace GALNOTIA.AutoUpdate
 			string version;
 			using (var client = new WebClient())
 			{
-				var text = await client.DownloadStringTaskAsync(new Uri($@"{Protocol}://{ServerIP}/{Path}"));
+				var text = await client.DownloadStringTaskAsync(new Uri($@"{Protocol}://{ServerIP}/{UpdatePath}"));
 				version = Regex.Split(text, "<.+?>").FirstOrDefault(x => x.EndsWith(".zip"))?.Replace(".zip", "") ?? throw new InvalidDataException(@"No update package on the server!");
 
 				currentVersion = "0.0.0.0";
@@ -141,7 +141,7 @@ namespace GALNOTIA.AutoUpdate
 			{
 				webClient.DownloadProgressChanged += webClient_DownloadProgressChanged;
 				webClient.DownloadFileCompleted += webClient_DownloadFileCompleted;
-				webClient.DownloadFileAsync(new Uri($@"{Protocol}://{ServerIP}/{Path}/{currentVersion}.zip"), currentVersion + @".zip");
+				webClient.DownloadFileAsync(new Uri($@"{Protocol}://{ServerIP}/{UpdatePath}/{currentVersion}.zip"), currentVersion + @".zip");
 			}
 			Application.Current.Dispatcher.Invoke(() =>
 			{
@@ -224,7 +224,7 @@ namespace GALNOTIA.AutoUpdate
 				Logs.Add(new LogItem(@"Removing temporaries files..."));
 			});
 
-			if (File.Exists(System.IO.Path.Combine(Directory.GetCurrentDirectory(), "StockChartX.ocx")))
+			if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "StockChartX.ocx")))
 			{
 				var registrationProcess = new Process
 				{
@@ -250,12 +250,12 @@ namespace GALNOTIA.AutoUpdate
 			});
 			if (File.Exists("S-Trader.exe"))
 			{
-				var shortcutLocation = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), @"S-Trader.lnk");
+				var shortcutLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), @"S-Trader.lnk");
 				var shell = new IWshRuntimeLibrary.WshShell();
 				var shortcut = (IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(shortcutLocation);
-				shortcut.IconLocation = System.IO.Path.Combine(Directory.GetCurrentDirectory(), @"Resources", @"STraderDesktop.ico");
+				shortcut.IconLocation = Path.Combine(Directory.GetCurrentDirectory(), @"Resources", @"STraderDesktop.ico");
 				shortcut.Description = "S-Trader";
-				shortcut.TargetPath = System.IO.Path.Combine(Directory.GetCurrentDirectory(), @"S-Trader.exe");
+				shortcut.TargetPath = Path.Combine(Directory.GetCurrentDirectory(), @"S-Trader.exe");
 				shortcut.Save();
 			}
 
@@ -285,7 +285,7 @@ namespace GALNOTIA.AutoUpdate
 			{
 				try
 				{
-					fi.CopyTo(System.IO.Path.Combine(target.ToString(), fi.Name), true);
+					fi.CopyTo(Path.Combine(target.ToString(), fi.Name), true);
 				}
 				catch (Exception)
 				{

@@ -101,19 +101,15 @@ namespace GALNOTIA.AutoUpdate
 
 		private async Task<bool> CheckVersion()
 		{
-			string currentVersion;
-			string version;
 			using (var client = new WebClient())
 			{
 				var text = await client.DownloadStringTaskAsync(new Uri($@"{Protocol}://{ServerIP}/{UpdatePath}"));
-				version = Regex.Split(text, "<.+?>").FirstOrDefault(x => x.EndsWith(".zip"))?.Replace(".zip", "") ?? throw new InvalidDataException(@"No update package on the server!");
+				var version = Regex.Split(text, "<.+?>").FirstOrDefault(x => x.EndsWith(".zip"))?.Replace(".zip", "") ?? throw new InvalidDataException(@"No update package on the server!");
 
-				currentVersion = "0.0.0.0";
-				FileVersionInfo versionInfo = null;
+				var currentVersion = "0.0.0.0";
 				try
 				{
-					versionInfo = FileVersionInfo.GetVersionInfo("S-Trader.exe");
-					currentVersion = versionInfo.FileVersion;
+					currentVersion = FileVersionInfo.GetVersionInfo("S-Trader.exe").FileVersion;
 				}
 				catch
 				{
@@ -152,9 +148,8 @@ namespace GALNOTIA.AutoUpdate
 		{
 			var bytesIn = e.BytesReceived / 1000000;
 			var totalBytes = e.TotalBytesToReceive / 1000000;
-			var fraction = e.TotalBytesToReceive > 0 ? (double)e.BytesReceived / (double)e.TotalBytesToReceive : 0d;
-			var percentage = fraction * 100;
-			var percent = (Math.Truncate(percentage));
+			var fraction = e.TotalBytesToReceive > 0 ? (double)e.BytesReceived / e.TotalBytesToReceive : 0d;
+			var percent = Math.Truncate(fraction * 100);
 			Application.Current.Dispatcher.Invoke(() =>
 			{
 				var log = Logs.FirstOrDefault(x => x.Value.StartsWith("Downloaded: ("));
@@ -297,7 +292,7 @@ namespace GALNOTIA.AutoUpdate
 				if (diSourceSubDir.Name != target.Name)
 				{
 					DirectoryInfo nextTargetSubDir = target.CreateSubdirectory(diSourceSubDir.Name);
-					this.CopyAll(diSourceSubDir, nextTargetSubDir);
+					CopyAll(diSourceSubDir, nextTargetSubDir);
 				}
 			}
 		}

@@ -256,7 +256,7 @@ namespace GALNOTIA.AutoUpdate
 
 			Application.Current.Dispatcher.Invoke(() =>
 			{
-				pbUpdateProgress.Value = 120;
+				pbUpdateProgress.Value = pbUpdateProgress.Maximum;
 				Logs.Add(new LogItem(@"Completed!"));
 			});
 		}
